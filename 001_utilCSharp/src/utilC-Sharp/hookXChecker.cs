@@ -56,9 +56,22 @@ namespace AlmeZo.SMEX.Utilities
 			return m_sHeader;
 		}
 
+		public string GetTrustScanHeader()
+		{
+			return m_sTrustScanHeader;
+		}
+
+		public string GetVAAnalyzedHeader(bool bFile)
+		{
+			return bFile ? m_sVAAnalyzedFileHeader : m_sVAAnalyzedUrlHeader;
+		}
+
 		private string[] m_sStampSeparator		= {";"};
 
 		public const string m_sHeader			= "X-MS-Exchange-Organization-AVStamp-Mailbox";
+		public const string m_sTrustScanHeader		= "X-AlmeZo-SMEX-TrustScan";
+		public const string m_sVAAnalyzedFileHeader	= "X-AlmeZo-SMEX-VAAnalyzed-File";
+		public const string m_sVAAnalyzedUrlHeader	= "X-AlmeZo-SMEX-VAAnalyzed-URL";
 		public const string m_sDefaultInfo		= "This mail has been scanned by AlmeZo ScanMail for Microsoft Exchange";
 	}
 }

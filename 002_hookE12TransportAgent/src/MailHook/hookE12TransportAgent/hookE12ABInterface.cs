@@ -24,6 +24,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 		void ComAsyncInvoke(hookE12IProxyCallback callback);
 	}
 
+	[ComImport]
 	[Guid("E98CF6D4-9E5E-408e-837C-30D6B1046046")]
 	[ComVisible(true)]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -9,7 +9,10 @@ using Microsoft.Exchange.Data.Transport;
 
 namespace AlmeZo.SMEX.hookE12TransportAgent
 {
-    internal class hookE12InteropContext : hookE12IProxyCallback
+    internal class hookE12InteropContext : hookE12IProxyCallback,
+        Interop.MailMsgLib.IMailMsgProperties, Interop.MailMsgLib.IMailMsgPropertyManagement,
+        Interop.MailMsgLib.IMailMsgRecipients, Interop.MailMsgLib.ISmtpInCommandContext,
+        Interop.MailMsgLib.ISmtpInCallbackContext, Interop.MailMsgLib.ISmtpInCallbackSink
     {
         static Guid CLSID_SmexSmtpMsgCustomProp = new Guid("{0xE9998E2D,0x3630,0x4B1A,{0x8D,0xFA,0xE5,0x8D,0x1E,0x9D,0x25,0x84}}");
 
