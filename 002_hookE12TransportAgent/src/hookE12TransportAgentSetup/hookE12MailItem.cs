@@ -780,7 +780,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public List<int> GetGroupRecipientList()
         {
-            if (m_bGroupInfoInit)
+            if (m_bGroupInfoInit == false)
             {
                 GetNonGroupRecipients();
             }
@@ -790,7 +790,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public List<int> GetNoGroupRecipientList()
         {
-            if (m_bGroupInfoInit)
+            if (m_bGroupInfoInit == false)
             {
                 GetNonGroupRecipients();
             }
