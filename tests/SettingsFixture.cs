@@ -94,6 +94,7 @@ namespace AlmeZo.SMEX.Tests
         public void Dispose()
         {
             utilE12TransportScanConfig.Instance.Dispose();
+            Directory.Delete(RegistryPath, true);
         }
     }
 
