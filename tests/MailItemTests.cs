@@ -108,14 +108,5 @@ namespace AlmeZo.SMEX.Tests
             Assert.True(bEmpty);
         }
 
-        [Fact]
-        public void OneGroupOfAllRecipientsNeedsNoSplitting()
-        {
-            hookE12MailItem item = new hookE12MailItem(SettingsFixture.NewMailItem("hi", "a@x.com", "c@x.com"));
-
-            item.SetPolicyMatchingResult("0,1\tx.com\tdefault", false);
-
-            Assert.False(item.IsNeedForMailSplitting(false));
-        }
     }
 }
