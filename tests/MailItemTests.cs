@@ -107,6 +107,5 @@ namespace AlmeZo.SMEX.Tests
             Assert.True(item.CheckPolicyMatchProperty(false, out bEmpty));
             Assert.True(bEmpty);
         }
-
     }
 }
