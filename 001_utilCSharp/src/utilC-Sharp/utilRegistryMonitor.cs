@@ -86,10 +86,11 @@ namespace AlmeZo.SMEX.Utilities
 			if (m_bIsDisposed)
 				throw new ObjectDisposedException(null, "This instance is already disposed");
 
-			if (m_thread != null)
+			Thread thread = m_thread;
+			if (thread != null)
 			{
 				m_evtExit.Set();
-				m_thread.Join();
+				thread.Join();
 				m_thread = null;
 			}
 			
@@ -148,6 +149,7 @@ namespace AlmeZo.SMEX.Utilities
 			if (!m_bIsDisposed)
 			{
 				Stop();
+				m_evtExit.Close();
 				m_bIsDisposed = true;
 				GC.SuppressFinalize(this);
 			}
@@ -240,6 +242,7 @@ namespace AlmeZo.SMEX.Utilities
 		private void ThreadLoop()
 		{
 			IntPtr key = IntPtr.Zero;
+			AutoResetEvent evt = null;
 
 			try 
 			{
@@ -250,7 +253,7 @@ namespace AlmeZo.SMEX.Utilities
 				// create array of wait handles for the auto reset event and the exit event
 				//
 				
-				AutoResetEvent evt = new AutoResetEvent ( false );
+				evt = new AutoResetEvent ( false );
 				
 				WaitHandle[] waitHandles      = new WaitHandle[2];
 				waitHandles[0]                = evt;
@@ -296,6 +299,11 @@ namespace AlmeZo.SMEX.Utilities
 					{
 						utilDebug.LogOpFail("RegNotifyChangeKeyValue error, lasterr:"+iRes,
 											"utilRegistryMonitor::ThreadLoop()");
+						
+						if ( true == m_evtExit.WaitOne(retryInterval, false) )
+						{
+							break;
+						}
 						continue;
 					}
 
@@ -339,6 +347,10 @@ namespace AlmeZo.SMEX.Utilities
 				if ( IntPtr.Zero != key )
 				{
 					RegCloseKey( key );
+				}
+				if ( null != evt )
+				{
+					evt.Close();
 				}
 			}
 		}
