@@ -105,11 +105,14 @@ static class Program
         {
             before.Add(header.Field + ": " + header.Value);
         }
-        foreach (MimeKit.Header header in MimeKit.MimeMessage.Load(mailItem.GetMimeReadStream()).Headers)
+        using (Stream mime = mailItem.GetMimeReadStream())
         {
-            if (!before.Contains(header.Field + ": " + header.Value))
+            foreach (MimeKit.Header header in MimeKit.MimeMessage.Load(mime).Headers)
             {
-                Console.WriteLine("  " + header.Field + ": " + header.Value);
+                if (!before.Contains(header.Field + ": " + header.Value))
+                {
+                    Console.WriteLine("  " + header.Field + ": " + header.Value);
+                }
             }
         }
     }
