@@ -59,6 +59,19 @@ namespace AlmeZo.SMEX.Tests
         {
             Assert.Equal(new List<int> { 1 }, new hookE12MailItem(WithRecipientTypes()).GetGroupRecipientList());
             Assert.Equal(new List<int> { 0, 2, 3 }, new hookE12MailItem(WithRecipientTypes()).GetNoGroupRecipientList());
+
+            // gathered once, as the engine's properties are set, then asked for again
+            MailItem twoGroups = WithRecipientTypes();
+            twoGroups.Recipients[3].Properties[RECIPIENT_TYPE] = "DynamicDistributionGroup";
+            hookE12MailItem item = new hookE12MailItem(twoGroups);
+            item.GetNonGroupRecipients();
+            Assert.Equal(new List<int> { 1, 3 }, item.GetGroupRecipientList());
+            Assert.Equal(new List<int> { 0, 2 }, item.GetNoGroupRecipientList());
+
+            hookE12MailItem noGroup = new hookE12MailItem(SettingsFixture.NewMailItem("hi", "a@x.com", "b@y.com"));
+            noGroup.GetNonGroupRecipients();
+            noGroup.GetGroupRecipientList();
+            Assert.Equal(new List<int> { 0, 1 }, noGroup.GetNoGroupRecipientList());
         }
 
         [Fact]

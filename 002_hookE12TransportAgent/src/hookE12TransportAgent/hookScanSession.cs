@@ -61,10 +61,16 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 {
                     throw new InvalidDataException();
                 }
-                DumpStream(fileStream, src);
+                try
+                {
+                    DumpStream(fileStream, src);
 
-                fileStream.Flush();
-                fileStream.Close();
+                    fileStream.Flush();
+                }
+                finally
+                {
+                    fileStream.Close();
+                }
             }
             catch (Exception except)
             {

@@ -49,7 +49,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         private bool m_bGroupInfoInit;
         private const string REG_KEY_PRODUCT_CV = @"SOFTWARE\AlmeZo\ScanMail for Exchange\CurrentVersion";
         public static int s_iSkipScanSystemEmail;
-        public static bool b_initForSkipkey = false;
+        public static volatile bool b_initForSkipkey = false;
 
         // init member
         public bool m_bIsTrustMail;
@@ -356,8 +356,17 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 if (!b_initForSkipkey)
                 {
                     utilDebug.LogMsg("b_initForSkipkey:" + b_initForSkipkey.ToString(), "hookE12MailItem::IsSystemMessage()");
-                    b_initForSkipkey = true;
-                    s_iSkipScanSystemEmail = (int)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REG_KEY_PRODUCT_CV, false).GetValue("SkipScanSystemEmail", 1);
+                    try
+                    {
+                        using (RegistryKey keyProduct = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REG_KEY_PRODUCT_CV, false))
+                        {
+                            s_iSkipScanSystemEmail = (int)keyProduct.GetValue("SkipScanSystemEmail", 1);
+                        }
+                    }
+                    finally
+                    {
+                        b_initForSkipkey = true;
+                    }
                 }
 
                 if (s_iSkipScanSystemEmail == 1 && m_MailItem.Message.IsSystemMessage)
@@ -626,7 +635,10 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                                 nrcptbuf.Append(g_sSepPolicyGroup);
                             }
 
-                            m_NoGroupIndexList.Add(i);
+                            if (m_bGroupInfoInit == false)
+                            {
+                                m_NoGroupIndexList.Add(i);
+                            }
                         }
                         else
                         {
@@ -635,7 +647,6 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                             {
                                 m_GroupIndexList.Add(i);
                                 m_bHasGroup = true;
-                                m_bGroupInfoInit = true; //added 2010/01/06 for dc145064, mail has not group now
                             }
                             continue;
                         }
@@ -653,11 +664,15 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                             nrcptbuf.Append(g_sSepPolicyGroup);
                         }
 
-                        m_NoGroupIndexList.Add(i);
+                        if (m_bGroupInfoInit == false)
+                        {
+                            m_NoGroupIndexList.Add(i);
+                        }
                         utilDebug.LogMsg("There is no property: Microsoft.Exchange.Transport.DirectoryData.RecipientType", "GetNonGroupRecipients");
                     }
                 }
             }
+            m_bGroupInfoInit = true; //added 2010/01/06 for dc145064, mail has not group now
             return Convert.ToString(nrcptbuf);
         }
 

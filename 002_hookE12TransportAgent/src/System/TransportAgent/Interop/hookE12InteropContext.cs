@@ -800,7 +800,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         }
 
 
-        public void Item(uint dwIndex, uint dwWhichName, uint cchLength, string pszName)
+        public void Item(uint dwIndex, uint dwWhichName, uint cchLength, StringBuilder pszName)
         {
             throw new Exception("The method or operation is not implemented.");
         }
@@ -944,7 +944,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             throw new Exception("The method or operation is not implemented.");
         }
 
-        public void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, string pszValue)
+        public void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, StringBuilder pszValue)
         {
             throw new Exception("The method or operation is not implemented.");
         }
@@ -954,7 +954,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             throw new Exception("The method or operation is not implemented.");
         }
 
-        public void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, string pszValue)
+        public void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, StringBuilder pszValue)
         {
             throw new Exception("The method or operation is not implemented.");
         }

@@ -17,7 +17,7 @@ namespace Interop.MailMsgLib
     {
         new void Count(out uint pdwCount);
 
-        new void Item(uint dwIndex, uint dwWhichName, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] string pszName);
+        new void Item(uint dwIndex, uint dwWhichName, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszName);
 
         new void PutProperty(uint dwIndex, uint dwPropID, uint cbLength, [In] ref byte pbValue);
 
@@ -25,11 +25,11 @@ namespace Interop.MailMsgLib
 
         new void PutStringA(uint dwIndex, uint dwPropID, [MarshalAs(UnmanagedType.LPStr)] string pszValue);
 
-        new void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] string pszValue);
+        new void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszValue);
 
         new void PutStringW(uint dwIndex, uint dwPropID, [MarshalAs(UnmanagedType.LPWStr)] string pszValue);
 
-        new void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPWStr)] string pszValue);
+        new void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszValue);
 
         new void PutDWORD(uint dwIndex, uint dwPropID, uint dwValue);
 
@@ -71,7 +71,7 @@ namespace Interop.MailMsgLib
     {
         void Count(out uint pdwCount);
 
-        void Item(uint dwIndex, uint dwWhichName, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] string pszName);
+        void Item(uint dwIndex, uint dwWhichName, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszName);
 
         void PutProperty(uint dwIndex, uint dwPropID, uint cbLength, [In] ref byte pbValue);
 
@@ -79,11 +79,11 @@ namespace Interop.MailMsgLib
 
         void PutStringA(uint dwIndex, uint dwPropID, [MarshalAs(UnmanagedType.LPStr)] string pszValue);
 
-        void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] string pszValue);
+        void GetStringA(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszValue);
 
         void PutStringW(uint dwIndex, uint dwPropID, [MarshalAs(UnmanagedType.LPWStr)] string pszValue);
 
-        void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPWStr)] string pszValue);
+        void GetStringW(uint dwIndex, uint dwPropID, uint cchLength, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszValue);
 
         void PutDWORD(uint dwIndex, uint dwPropID, uint dwValue);
 
