@@ -54,8 +54,8 @@ namespace AlmeZo.SMEX.Utilities
 		#region Local variables
 		private string	s_sHomeDir						="c:\\program files\\almezo\\smex\\";
 		private int		s_iDumpMIMEBetweenTransportScan	= 0;
-		private long	s_iMaxResoucePoolSize			= (long)30*1024*1024;
-		private int		s_iOverSizeAction				= 6;
+		private long	s_lMaxMIMEStreamSize			= (long)30*1024*1024;
+		private int		s_iOverSizeAction				= OVER_SIZE_SMTP_ACTION_PASS;
 		private int		s_iVSVersion					= 1;
 		private string	s_sVSVendor						= "ScanMail";
 		private int		s_virusScanMethod				= 0;
@@ -84,7 +84,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_XHeaderHelper;
 				}
 				finally
@@ -99,7 +99,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return (s_iDumpMIMEBetweenTransportScan==0)?false:true;
 				}
 				finally
@@ -115,8 +115,8 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
-					return s_iMaxResoucePoolSize;
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
+					return s_lMaxMIMEStreamSize;
 				}
 				finally
 				{
@@ -130,7 +130,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_iOverSizeAction;
 				}
 				finally
@@ -145,7 +145,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_sHomeDir;
 				}
 				finally
@@ -161,7 +161,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return (s_iVSTrustTransport == 1);
 				}
 				finally
@@ -176,7 +176,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return (s_iVSTrustStore==1);
 				}
 				finally
@@ -191,7 +191,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_sVSVendor;
 				}
 				finally
@@ -206,7 +206,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					if (s_virusScanMethod == (int)VIRUS_SCAN_METHOD.VS_SMART_SCAN)
 					{
 						if (s_iVSStampMode == (int)VIRUS_SCAN_STAMP_MODE.VS_STAMP_MODE_VARIANT_VENDOR_VARIANT_VERSION)
@@ -241,7 +241,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_iVSStampMode;
 				}
 				finally
@@ -256,7 +256,7 @@ namespace AlmeZo.SMEX.Utilities
 			{
 				try
 				{
-					m_ReadWriteLock.AcquireReaderLock(-1);
+					m_ReadWriteLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
 					return s_iSkipJournalReport==1;
 				}
 				finally
@@ -315,9 +315,9 @@ namespace AlmeZo.SMEX.Utilities
 					"utilE12TransportScanConfig::RefreshRegistry()");
 
 				ReadRegistryFromRegCV(REG_KEY_PRODUCT_CV, REG_VAL_MAX_SMTP_MSG_SIZE,
-					out s_iMaxResoucePoolSize, s_iMaxResoucePoolSize);
+					out s_lMaxMIMEStreamSize, s_lMaxMIMEStreamSize);
 				utilDebug.LogMsg(String.Format("Value {0}: {1}", REG_VAL_MAX_SMTP_MSG_SIZE, 
-					s_iMaxResoucePoolSize.ToString()), "utilE12TransportScanConfig::RefreshRegistry()");
+					s_lMaxMIMEStreamSize.ToString()), "utilE12TransportScanConfig::RefreshRegistry()");
 
 				ReadRegistryFromRegCV(REG_KEY_PRODUCT_CV, REG_VAL_OVER_SIZE_SMTP_MSG_ACTION,
 					out s_iOverSizeAction, s_iOverSizeAction);
@@ -402,7 +402,7 @@ namespace AlmeZo.SMEX.Utilities
 		}
 
 		#region Registry access
-		private bool ReadRegistryFromRegCV(string sKey, string sValueName, out bool bValue, bool defaut_val)
+		private bool ReadRegistryFromRegCV(string sKey, string sValueName, out bool bValue, bool default_val)
 		{
 			try
 			{
@@ -413,7 +413,7 @@ namespace AlmeZo.SMEX.Utilities
 						object v = key.GetValue(sValueName);
 						if (null==v)
 						{
-							bValue = defaut_val;
+							bValue = default_val;
 							return false;
 						}
 						else if (typeof(bool) == v.GetType())
@@ -423,21 +423,21 @@ namespace AlmeZo.SMEX.Utilities
 						}
 						else
 						{
-							bValue = defaut_val;
+							bValue = default_val;
 							return false;
 						}
 					}
 					else
 					{
-						bValue = defaut_val;
+						bValue = default_val;
 						return false;
 					}
 				}
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilE12Config::ReadRegistryFromRegCV");
-				bValue = defaut_val;
+				utilDebug.LogException(e, "utilE12TransportScanConfig::ReadRegistryFromRegCV");
+				bValue = default_val;
 				return false;
 			}
 		}
@@ -472,7 +472,7 @@ namespace AlmeZo.SMEX.Utilities
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilE12Config::WriteRegistryToRegCV");
+				utilDebug.LogException(e, "utilE12TransportScanConfig::WriteRegistryToRegCV");
 				return false;
 			}
 		}
@@ -510,7 +510,7 @@ namespace AlmeZo.SMEX.Utilities
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilE12Config::ReadRegistryFromRegCV");
+				utilDebug.LogException(e, "utilE12TransportScanConfig::ReadRegistryFromRegCV");
 				iValue = default_val;
 				return false;
 			}
@@ -549,7 +549,7 @@ namespace AlmeZo.SMEX.Utilities
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilE12Config::ReadRegistryFromRegCV");
+				utilDebug.LogException(e, "utilE12TransportScanConfig::ReadRegistryFromRegCV");
 				lValue = default_val;
 				return false;
 			}
@@ -588,7 +588,7 @@ namespace AlmeZo.SMEX.Utilities
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilE12Config::ReadRegistryFromRegCV");
+				utilDebug.LogException(e, "utilE12TransportScanConfig::ReadRegistryFromRegCV");
 				sValue = default_val;
 				return false;
 			}
@@ -603,7 +603,7 @@ namespace AlmeZo.SMEX.Utilities
 		}
 		#endregion
 
-		#region ~utilE12Config()
+		#region ~utilE12TransportScanConfig()
 		~utilE12TransportScanConfig()
 		{
 			utilDebug.LogOpFail("Finalizer called because Dispose not called",

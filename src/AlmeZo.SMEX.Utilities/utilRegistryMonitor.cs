@@ -62,7 +62,7 @@ namespace AlmeZo.SMEX.Utilities
 
 				if ( m_thread != null )
 				{
-					utilDebug.LogOpFail("Warning, m_Thread is not null." , "utilRegistryMonir::Start");
+					utilDebug.LogOpFail("Warning, m_Thread is not null." , "utilRegistryMonitor::Start");
 				}
 
 				m_thread = new Thread(new ThreadStart(MonitorThread));
@@ -71,7 +71,7 @@ namespace AlmeZo.SMEX.Utilities
 			}
 			else
 			{
-				utilDebug.LogOpFail("Registry monitor thread already started!", "utilRegistryMonir::Start");
+				utilDebug.LogOpFail("Registry monitor thread already started!", "utilRegistryMonitor::Start");
 			}
 			
 			utilDebug.LogFuncCallOut("utilRegistryMonitor::Start", "utilRegistryMonitor::Start");
@@ -101,10 +101,10 @@ namespace AlmeZo.SMEX.Utilities
 		private ManualResetEvent m_evtExit = new ManualResetEvent(false);
 
 		
-		public utilRegistryMonitor(RegistryHive registryHive, string subKey, RegChangeNotifyFilter filter_ )
+		public utilRegistryMonitor(RegistryHive registryHive, string subKey, RegChangeNotifyFilter filter )
 		{
 			InitRegistryKey(registryHive);
-			m_Fileter = filter_;
+			m_Filter = filter;
 			m_sSubKey = subKey;
 		}
 
@@ -213,7 +213,7 @@ namespace AlmeZo.SMEX.Utilities
 		private IntPtr		m_registryHive;
 		private string		m_sSubKey;
 		
-		private RegChangeNotifyFilter	m_Fileter;
+		private RegChangeNotifyFilter	m_Filter;
 
 		private Thread		m_thread = null;
 		#endregion
@@ -223,19 +223,19 @@ namespace AlmeZo.SMEX.Utilities
 		private void MonitorThread()
 		{
 			
-			utilDebug.LogFuncCallIn("Registry monitor thread starts", "utilRegistryMonir::MonitorThread");
+			utilDebug.LogFuncCallIn("Registry monitor thread starts", "utilRegistryMonitor::MonitorThread");
 			try
 			{
 				ThreadLoop();
 			}
 			catch (Exception e)
 			{
-				utilDebug.LogException(e, "utilRegistryMonir::MonitorThread");
+				utilDebug.LogException(e, "utilRegistryMonitor::MonitorThread");
 				OnError(e);
 			}
 			m_thread = null;
 			
-			utilDebug.LogFuncCallOut("Registry monitor thread ends", "utilRegistryMonir::MonitorThread");
+			utilDebug.LogFuncCallOut("Registry monitor thread ends", "utilRegistryMonitor::MonitorThread");
 		}
 
 
@@ -267,13 +267,13 @@ namespace AlmeZo.SMEX.Utilities
 					// close the previous opened key
 					if ( IntPtr.Zero != key )
 					{
-						utilDebug.LogMsg("Close previous key.", "utilRegistryMonir::ThreadLoop");
+						utilDebug.LogMsg("Close previous key.", "utilRegistryMonitor::ThreadLoop");
 						
 						RegCloseKey( key );
 						key = IntPtr.Zero;
 					}
 					
-					utilDebug.LogMsg("Trying opening key: "+m_sSubKey, "utilRegistryMonir::ThreadLoop");
+					utilDebug.LogMsg("Trying opening key: "+m_sSubKey, "utilRegistryMonitor::ThreadLoop");
 
 					// open the specified registry key
 					int iRes = RegOpenKeyEx( m_registryHive, m_sSubKey, 0/*options*/, KEY_NOTIFY/*desired access*/, out key );
@@ -290,10 +290,10 @@ namespace AlmeZo.SMEX.Utilities
 						continue;
 					}
 					
-					utilDebug.LogMsg("Registry key open success.", "utilRegistryMonir::ThreadLoop");
+					utilDebug.LogMsg("Registry key open success.", "utilRegistryMonitor::ThreadLoop");
 					
 					// request change notification
-					iRes = RegNotifyChangeKeyValue( key,true,m_Fileter,evt.Handle, true/*async*/ );
+					iRes = RegNotifyChangeKeyValue( key,true,m_Filter,evt.Handle, true/*async*/ );
 												
 					if ( 0 != iRes )
 					{
@@ -318,10 +318,10 @@ namespace AlmeZo.SMEX.Utilities
 						if (0 == whichevt)
 						{
 							// raise event
-							utilDebug.LogMsg("Registry changes.", "utilRegistryMonir::ThreadLoop");
+							utilDebug.LogMsg("Registry changes.", "utilRegistryMonitor::ThreadLoop");
 							OnRegChanged();
 							
-							iRes = RegNotifyChangeKeyValue( key,true,m_Fileter,evt.Handle, true/*async*/ );
+							iRes = RegNotifyChangeKeyValue( key,true,m_Filter,evt.Handle, true/*async*/ );
 														
 							if ( 0 != iRes )
 							{
@@ -335,7 +335,7 @@ namespace AlmeZo.SMEX.Utilities
 						//Exit event
 						else if (1 == whichevt)
 						{
-							utilDebug.LogMsg("Exit event signaled.", "utilRegistryMonir::ThreadLoop");
+							utilDebug.LogMsg("Exit event signaled.", "utilRegistryMonitor::ThreadLoop");
 							bStayInThisThreadLoop = false;
 							bKeepThreadLoop       = false;
 						}
