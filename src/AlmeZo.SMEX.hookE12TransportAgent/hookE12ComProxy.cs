@@ -61,7 +61,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         #endregion
 
         #region "Method"
-        public void Invoke(AgentAsyncContext asyncComtext,
+        public void Invoke(AgentAsyncContext asyncContext,
             hookE12IMailItem mailItem,
             hookE12IMailAction mailAction,
             hookIScanSession session
@@ -72,7 +72,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 throw new ObjectDisposedException("ComProxy");
             }
 
-            hookE12InteropContext context = new hookE12InteropContext(asyncComtext,
+            hookE12InteropContext context = new hookE12InteropContext(asyncContext,
                 mailItem,
                 mailAction,
                 session);
@@ -80,7 +80,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             m_hookIComInvoke2.ComAsyncInvokeEx(context, 0);
         }
 
-        public void InvokeEx(AgentAsyncContext asyncComtext,
+        public void InvokeEx(AgentAsyncContext asyncContext,
             hookE12IMailItem mailItem,
             hookE12IMailAction mailAction,
             hookIScanSession session,
@@ -92,7 +92,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 throw new ObjectDisposedException("ComProxy");
             }
 
-            hookE12InteropContext context = new hookE12InteropContext(asyncComtext,
+            hookE12InteropContext context = new hookE12InteropContext(asyncContext,
                 mailItem,
                 mailAction,
                 session);
@@ -105,7 +105,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 {
                     string strBlock = null;
                     StringBuilder sb = new StringBuilder();
-                    context._GetStringW(2052, 4096, sb);
+                    context._GetStringW((uint)hookE12InteropContext._ContentFilterProperties.SMEX_POLICY_MATCHING_RESULT, 4096, sb);
                     strBlock = sb.ToString();
                     AlmeZo.SMEX.Utilities.utilDebug.LogMsg("InvokeEx", strBlock);
                     mailItem.SetPolicyMatchingResult(strBlock, false);
@@ -119,7 +119,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 {
                     string strBlock = null;
                     StringBuilder sb = new StringBuilder();
-                    context._GetStringW(2064, 4096, sb);
+                    context._GetStringW((uint)hookE12InteropContext._ContentFilterProperties.SMEX_GLOBAL_POLICY_MATCHING_RESULT, 4096, sb);
                     strBlock = sb.ToString();
                     AlmeZo.SMEX.Utilities.utilDebug.LogMsg("InvokeEx", strBlock);
                     mailItem.SetPolicyMatchingResult(strBlock, true);

@@ -87,7 +87,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public enum _ContentFilterProperties
         {
-            IMMPID_CFMP_CONTENT_FILTER_SCL = 2049,
+            IMMPID_CFMP_CONTENT_FILTER_SCL = I_SCL_CUSTOM_PROP,
             SMEX_VALID_RULE_ID, 
             SMEX_RESOLVED_RECIPIENT_SET,
             SMEX_POLICY_MATCHING_RESULT,
@@ -102,13 +102,13 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             SMEX_ENVELOPE_BCC_ADDRESS,
             SMEX_ENVELOPE_SUBJECT,
             SMEX_MAIL_SEND_TIME,
-            SMEX_GLOBAL_POLICY_MATCHING_RESLUT,
+            SMEX_GLOBAL_POLICY_MATCHING_RESULT,
             CFMPROPS_COUNT = 100
         }
 
 
         public enum _SmtpMailMsgCustomProp {
-            IMMPID_MCP_SMTP_INCOMING_MSG = 1024,       // B-O
+            IMMPID_MCP_SMTP_INCOMING_MSG = I_SMTP_MAIL_MSG_CUSTOM_PROP,       // B-O
             IMMPID_MCP_SMTP_SERVER_INSTANCE            // DW-O
             , IMMPID_MCP_SMTP_SESSION_AUTHENTICATE     // DW-O
             , IMMPID_MCP_SMTP_SESSION_AUTHENTICATED_USERNAME   // S-O
@@ -141,7 +141,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         private hookE12IMailItem m_MailItem = null;
         private hookE12IMailAction m_MailAction = null;
         private MemoryStream m_WriteStream = new MemoryStream();
-        private Dictionary<int, object> m_Dictionary = new Dictionary<int, object>();
+        private Dictionary<int, object> m_Properties = new Dictionary<int, object>();
         private ArrayList m_Domains = new ArrayList();
         private Stream m_ReadStream = null;
         private hookIScanSession m_Session = null;
@@ -263,7 +263,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
             if (m_MailItem.IsForkMailOfGlobalWL())
             {
-                PutStringW((uint)_ContentFilterProperties.SMEX_GLOBAL_POLICY_MATCHING_RESLUT, "");
+                PutStringW((uint)_ContentFilterProperties.SMEX_GLOBAL_POLICY_MATCHING_RESULT, "");
             }
 
             if (m_MailItem.IsTrustMail() == true)
@@ -444,7 +444,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             }
         }
 
-        #region hookE12IProxyCallback members
+        #region IMailMsgProperties and IMailMsgPropertyManagement members
 
         public void AllocPropIDRange(ref Guid rguid, uint cCount, out uint pdwStart)
         {
@@ -498,7 +498,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         {
             
 
-            int nValue = (int)m_Dictionary[(int)dwPropID];
+            int nValue = (int)m_Properties[(int)dwPropID];
             pbValue = (uint) nValue;
         }
 
@@ -518,7 +518,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void GetDWORD(uint dwPropID, out uint pdwValue)
         {
-            int nValue = (int)m_Dictionary[(int)dwPropID];
+            int nValue = (int)m_Properties[(int)dwPropID];
             pdwValue = (uint)nValue;
         }
 
@@ -530,7 +530,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void GetStringA(uint dwPropID, uint cchLength, StringBuilder pszValue)
         {
-            string strContent = (string)m_Dictionary[(int)dwPropID];
+            string strContent = (string)m_Properties[(int)dwPropID];
             pszValue.Remove(0, pszValue.Length);
             if (cchLength < strContent.Length)
             {
@@ -544,7 +544,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void GetStringW(uint dwPropID, uint cchLength, IntPtr pbBlock)
         {
-            string strContent = (string)m_Dictionary[(int)dwPropID];
+            string strContent = (string)m_Properties[(int)dwPropID];
 
 
             if(cchLength == 0) //When passing zero for the cchLength. The MailMsg.GetStringW in the exchange provides a special ability that write the Required
@@ -567,7 +567,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
             }
 
-            else if ((long)cchLength >= strContent.Length + 1)
+            else if (cchLength >= strContent.Length + 1)
 
             {
 
@@ -593,7 +593,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void _GetStringW(uint dwPropID, uint cchLength, StringBuilder pszValue)
         {
-            string strContent = (string)m_Dictionary[(int)dwPropID];
+            string strContent = (string)m_Properties[(int)dwPropID];
             pszValue.Remove(0, pszValue.Length);
             if (cchLength < strContent.Length)
             {
@@ -613,22 +613,22 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void PutBool(uint dwPropID, uint bValue)
         {
-            if (m_Dictionary.ContainsKey((int)dwPropID))
+            if (m_Properties.ContainsKey((int)dwPropID))
             {
-                m_Dictionary.Remove((int)dwPropID);
+                m_Properties.Remove((int)dwPropID);
             }
 
-            m_Dictionary.Add((int)dwPropID, (int)bValue);
+            m_Properties.Add((int)dwPropID, (int)bValue);
         }
 
         public void PutDWORD(uint dwPropID, uint dwValue)
         {
-            if (m_Dictionary.ContainsKey((int)dwPropID))
+            if (m_Properties.ContainsKey((int)dwPropID))
             {
-                m_Dictionary.Remove((int)dwPropID);
+                m_Properties.Remove((int)dwPropID);
             }
 
-            m_Dictionary.Add((int)dwPropID, (int)dwValue);
+            m_Properties.Add((int)dwPropID, (int)dwValue);
         }
 
         public void PutProperty(uint dwPropID, uint cbLength, ref byte pbValue)
@@ -638,22 +638,22 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void PutStringA(uint dwPropID, string pszValue)
         {
-            if (m_Dictionary.ContainsKey((int)dwPropID))
+            if (m_Properties.ContainsKey((int)dwPropID))
             {
-                m_Dictionary.Remove((int)dwPropID);
+                m_Properties.Remove((int)dwPropID);
             }
 
-            m_Dictionary.Add((int)dwPropID, pszValue);
+            m_Properties.Add((int)dwPropID, pszValue);
         }
 
         public void PutStringW(uint dwPropID, string pszValue)
         {
-            if (m_Dictionary.ContainsKey((int)dwPropID))
+            if (m_Properties.ContainsKey((int)dwPropID))
             {
-                m_Dictionary.Remove((int)dwPropID);
+                m_Properties.Remove((int)dwPropID);
             }
 
-            m_Dictionary.Add((int)dwPropID, pszValue);
+            m_Properties.Add((int)dwPropID, pszValue);
         }
 
         public void WriteContent(uint dwOffset, uint dwLength, out uint pdwLength, IntPtr pbBlock, Interop.MailMsgLib.IMailMsgNotify pNotify)
@@ -672,7 +672,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         }
 
        
-        #region Private members
+        #region IMailMsgProperties content reading
 
         /// <summary>
         /// ReadContent is provided by hookE12IProxyCallback interface
@@ -719,7 +719,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         }
         #endregion
 
-        #region hookE12IMailMsgRecipients Members
+        #region IMailMsgRecipients members
 
         public void Commit(uint dwIndex, Interop.MailMsgLib.IMailMsgNotify pNotify)
         {
@@ -772,7 +772,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             throw new Exception("The method or operation is not implemented.");
         }
 
-        #region hookE12IMailMsgRecipientsBase Members
+        #region IMailMsgRecipients recipient filter members
 
         public void InitializeRecipientFilterContext(ref Interop.MailMsgLib._RECIPIENT_FILTER_CONTEXT pContext, uint dwStartingDomain, uint dwFilterFlags, uint dwFilterMask)
         {
@@ -792,7 +792,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         #endregion
         #endregion
 
-        #region hookE12IMailMsgPropertyManagement Members
+        #region IMailMsgRecipientsBase members
 
         public void Count(out uint pdwCount)
         {
@@ -807,7 +807,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         #endregion
 
-        #region hookE12ISMTPCallbackSink members
+        #region ISmtpInCallbackSink members
 
         public void OnSmtpInCallback(object pServer, object pSession, Interop.MailMsgLib.IMailMsgProperties pMsg, Interop.MailMsgLib.ISmtpInCallbackContext pContext)
         {
@@ -816,7 +816,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         #endregion
 
-        #region hookE12ISMTPCommandContext members
+        #region ISmtpInCommandContext members
 
         public void QueryCommand(StringBuilder pszCommand, out uint pdwSize)
         {
@@ -918,7 +918,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         #endregion
 
-        #region hookE12ISMTPInCallbackSink members
+        #region ISmtpInCommandContext callback members
 
         public void SetCallback(Interop.MailMsgLib.ISmtpInCallbackSink pICallback)
         {
@@ -927,7 +927,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         #endregion
 
-        #region hookE12IMailMsgProperties members
+        #region IMailMsgRecipientsBase and ISmtpInCallbackContext members
 
         public void PutProperty(uint dwIndex, uint dwPropID, uint cbLength, ref byte pbValue)
         {
