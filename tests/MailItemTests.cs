@@ -25,7 +25,7 @@ namespace AlmeZo.SMEX.Tests
         {
             hookE12MailItem item = new hookE12MailItem(SettingsFixture.NewMailItem("hi", "bob@example.com", "carol@example.net", "dave@example.com"));
 
-            Assert.Equal("bob@example.com;carol@example.net;dave@example.com", item.GetReceipients());
+            Assert.Equal("bob@example.com;carol@example.net;dave@example.com", item.GetRecipients());
             Assert.Equal("00000011example.com00000011example.net", item.GetRecipientDomainListStr());
         }
 
@@ -112,7 +112,7 @@ namespace AlmeZo.SMEX.Tests
             item.GetOnePolicyGroupResult(false);
             Assert.True(item.GetPolicyGroup(out sPolicy));
             Assert.Equal("y.com\tdefault", sPolicy);
-            Assert.Equal(new[] { "b@y.com" }, item.m_PolicyRcpAdressDict.Keys);
+            Assert.Equal(new[] { "b@y.com" }, item.m_PolicyRcpAddressDict.Keys);
             Assert.Equal("a@x.com,c@x.com\tx.com\tdefault", mailItem.Properties["SMEX.Transport.PolicyMatching.Result"]);
             Assert.True(item.IsNeedForMailSplitting(false));
 

@@ -68,7 +68,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         long GetMimeStreamLength();
         
-        string GetReceipients();
+        string GetRecipients();
 
 		void WriteHeader(string sHeader, string sValue);
 

@@ -190,7 +190,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             }
             else
             {
-                strRecipients = m_MailItem.GetReceipients();
+                strRecipients = m_MailItem.GetRecipients();
                 PutStringW((uint)IMMPID_MP_ENUM.IMMPID_MP_RFC822_TO_ADDRESS, strRecipients);
             }
 
@@ -250,7 +250,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 if (strEnvelopeBccAddress != "")
                     PutStringW((uint)_ContentFilterProperties.SMEX_ENVELOPE_BCC_ADDRESS, strEnvelopeBccAddress);
 
-                PutStringW((uint)_ContentFilterProperties.SMEX_ENVELOPE_RECIPIENT, m_MailItem.GetReceipients());
+                PutStringW((uint)_ContentFilterProperties.SMEX_ENVELOPE_RECIPIENT, m_MailItem.GetRecipients());
             }
             PutStringW((uint)_ContentFilterProperties.SMEX_ENVELOPE_SUBJECT, m_MailItem.GetSubject());
 

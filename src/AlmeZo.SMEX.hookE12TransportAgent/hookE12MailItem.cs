@@ -44,7 +44,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         #region member define
         // for mail that has group recipienters, policy matching results follows the group recipientor
         private bool m_bHasGroup;
-        private bool m_bFrokedMail;               //indicate if this is a forked mail
+        private bool m_bForkedMail;               //indicate if this is a forked mail
         private string m_sPolicyGroup;             //the policy group we should fork
         private bool m_bGroupInfoInit;
         private const string REG_KEY_PRODUCT_CV = @"SOFTWARE\AlmeZo\ScanMail for Exchange\CurrentVersion";
@@ -56,7 +56,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         public bool m_bForkMailOfGlobalWL = false;
         public List<int> m_GroupIndexList = new List<int>();
         public List<int> m_NoGroupIndexList = new List<int>();
-        public Dictionary<string, int> m_PolicyRcpAdressDict = new Dictionary<string, int>();
+        public Dictionary<string, int> m_PolicyRcpAddressDict = new Dictionary<string, int>();
         private string m_sDomainListFormatStr = "{0:D8}";
 
         #endregion
@@ -84,7 +84,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         private const string g_sEquipmentMailbox = "EquipmentMailbox";
         private const string g_sMailContact = "MailContact";
         private const string g_sMailForestContact = "MailForestContact";
-        private const string g_MailUser = "MailUser";
+        private const string g_sMailUser = "MailUser";
         private const string g_sSmtp = "Smtp";
 
         private const string g_sTypeInternalSender = "1"; // 1 Internal, 2 External
@@ -195,9 +195,9 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         // 2007/08/07 modified, support multiple recipients checking for EICAR test file
         // for: CWSMessageHandler.HandleCWSMessage() in CWSLib.dll
-        public string GetReceipients()
+        public string GetRecipients()
         {
-            StringBuilder receipients = new StringBuilder();
+            StringBuilder recipients = new StringBuilder();
 
             int count = 0;
             int i = 0;
@@ -206,14 +206,14 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             {
                 for (i = 0; i < count - 1; i++)
                 {
-                    receipients.Append(m_MailItem.Recipients[i].Address);
-                    receipients.Append(g_sSepPolicyGroup);
+                    recipients.Append(m_MailItem.Recipients[i].Address);
+                    recipients.Append(g_sSepPolicyGroup);
                 }
 
-                receipients.Append(m_MailItem.Recipients[i].Address);
+                recipients.Append(m_MailItem.Recipients[i].Address);
             }
 
-            return Convert.ToString(receipients);
+            return Convert.ToString(recipients);
         }
 
         // changed 2009/09/03 according to new TP implementation 
@@ -540,16 +540,16 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
         {
             Domains.Clear();
 
-            foreach (EnvelopeRecipient RoutingAddress in m_MailItem.Recipients)
+            foreach (EnvelopeRecipient recipient in m_MailItem.Recipients)
             {
-                Domains.Add(RoutingAddress.Address.DomainPart);
+                Domains.Add(recipient.Address.DomainPart);
             }
         }
 
         public int GetValidRuleID()
         {
             string Key = "ValidRuleID";
-            object value = new object();
+            object value = null;
             if (m_MailItem.Properties.TryGetValue(Key, out value))
             {
                 return Convert.ToInt32(value.ToString());
@@ -733,12 +733,12 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public void SetIsForkedMail(bool bForked)
         {
-            m_bFrokedMail = bForked;
+            m_bForkedMail = bForked;
         }
 
         public bool IsForkedMail()
         {
-            return m_bFrokedMail;
+            return m_bForkedMail;
         }
 
         public void SetPolicyMatchingResult(string sResult,bool bGlobalWhiteList)
@@ -937,9 +937,9 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
                 foreach (string s in d)
                 {
-                    if (!m_PolicyRcpAdressDict.ContainsKey(s))
+                    if (!m_PolicyRcpAddressDict.ContainsKey(s))
                     {
-                        m_PolicyRcpAdressDict.Add(s, 0);
+                        m_PolicyRcpAddressDict.Add(s, 0);
                         utilDebug.LogMsg("GetForkRecipientIndexes rcp index", s);
                     }
                 }
@@ -950,12 +950,12 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
             }
         }
 
-        private int FindIndexofRecipients(string Adress)
+        private int FindIndexofRecipients(string Address)
         {
             int count = m_MailItem.Recipients.Count;
             for (int i = 0; i < count; i++)
             {
-                if (Adress.Equals(m_MailItem.Recipients[i].Address.ToString(), StringComparison.OrdinalIgnoreCase))
+                if (Address.Equals(m_MailItem.Recipients[i].Address.ToString(), StringComparison.OrdinalIgnoreCase))
                 {
                     return i;
                 }
@@ -981,9 +981,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
 
         public string GetSenderInfo()
         {
-            string strTypeInternalSender = g_sTypeInternalSender;
-
-            return m_MailItem.FromAddress.ToString() + g_sSepItem + strTypeInternalSender;
+            return m_MailItem.FromAddress.ToString() + g_sSepItem + g_sTypeInternalSender;
         }
 
         public string GetFromAddress()

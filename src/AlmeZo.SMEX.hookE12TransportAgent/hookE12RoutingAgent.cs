@@ -80,7 +80,7 @@ namespace AlmeZo.SMEX.hookE12TransportAgent
                 List<EnvelopeRecipient> branchRecipients = new List<EnvelopeRecipient>();
                 foreach (EnvelopeRecipient recipient in e.MailItem.Recipients)
                 {
-                    if (mailItem.m_PolicyRcpAdressDict.ContainsKey(recipient.Address.ToString()))
+                    if (mailItem.m_PolicyRcpAddressDict.ContainsKey(recipient.Address.ToString()))
                     {
                         branchRecipients.Add(recipient);
                     }
